@@ -36,7 +36,7 @@ namespace updater
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
 
-            wc.DownloadFileAsync(new Uri("https://updates.example/AppsUpdate/main/Release.exe"), "Amouzesh_Update.exe");
+            wc.DownloadFileAsync(new Uri(System.Configuration.ConfigurationManager.AppSettings["UpdateUrl"] + "Release.exe"), "Amouzesh_Update.exe");
         }
 
         private void Wc_DownloadFileCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
@@ -118,7 +118,7 @@ namespace updater
 
 
 
-            NwWC.DownloadFile("https://updates.example/AppsUpdate/main/AmUp", "VerInfo.txt");
+            NwWC.DownloadFile(System.Configuration.ConfigurationManager.AppSettings["UpdateUrl"] + "AmUp", "VerInfo.txt");
 
 
             FileInfo VerInfo = new FileInfo("VerInfo.txt");
@@ -159,7 +159,7 @@ namespace updater
                             txtLog.AppendText("\r\nفایل دانلود شده معتبر نیست.\r\nلطفاً جهت دانلود از اینترنت اقدام نمایید.");
                             GC.Collect();
                             GC.WaitForPendingFinalizers();
-                            File.Delete(Application.StartupPath + "\\Amouzesh_Update.exe");
+                            File.Delete(Path.Combine(Application.StartupPath, "Amouzesh_Update.exe"));
                             btnGetUpdate.Enabled = true;
                         }
                     } 
