@@ -40,7 +40,6 @@ namespace updater.Tests
         {
             Directory.SetCurrentDirectory(Application.StartupPath);
             Directory.CreateDirectory(server);
-            File.Delete("Amouzesh_Update.exe");
             File.Copy(release, "Amouzesh.exe", true);
         }
 
