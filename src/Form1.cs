@@ -41,6 +41,12 @@ namespace updater
 
         private void Wc_DownloadFileCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
+            if (e.Error != null || e.Cancelled)
+            {
+                btnGetUpdate.Enabled = true;
+                txtLog.AppendText("\r\nدانلود فایل با مشکل مواجه شد.\r\nلطفاً مجدداً تلاش نمایید.");
+                return;
+            }
             txtLog.AppendText("\r\n\r\nآپدیت دانلود شد.\r\n در حال بررسی صحت فایل .... \r\nلطفاً تا اتمام عملیات منتظر بمانید.");
             
             if( txtContent[1] == (Get_File_Hash("Amouzesh_Update.exe")))
@@ -118,7 +124,14 @@ namespace updater
 
 
 
-            NwWC.DownloadFile(System.Configuration.ConfigurationManager.AppSettings["UpdateUrl"] + "AmUp", "VerInfo.txt");
+            try
+            {
+                NwWC.DownloadFile(System.Configuration.ConfigurationManager.AppSettings["UpdateUrl"] + "AmUp", "VerInfo.txt");
+            }
+            catch (WebException)
+            {
+                File.Delete("VerInfo.txt");
+            }
 
 
             FileInfo VerInfo = new FileInfo("VerInfo.txt");

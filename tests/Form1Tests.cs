@@ -74,9 +74,10 @@ namespace updater.Tests
         void Download()
         {
             Click("btnGetUpdate_Click");
-            WebClient wc = Field<WebClient>(form, "wc");
+            bool done = false;
+            Field<WebClient>(form, "wc").DownloadFileCompleted += (s, e) => done = true;
             DateTime limit = DateTime.Now.AddSeconds(30);
-            while ((wc.IsBusy || !Log.Contains("آپدیت دانلود شد")) && DateTime.Now < limit)
+            while (!done && DateTime.Now < limit)
                 Application.DoEvents();
         }
 
@@ -149,9 +150,16 @@ namespace updater.Tests
         }
 
         [Fact]
-        public void Check_EmptyVersionInfo_IsInvalid()
+        public void Check_EmptyOrUnreachableVersionInfo_IsInvalid()
         {
             File.WriteAllText(Path.Combine(server, "AmUp"), "");
+            Click("btnCheckForUpdate_Click");
+            Assert.Contains("اطلاعات دریافتی معتبر نیست", Log);
+            Assert.False(CanDownload);
+
+            // No AmUp on the server: the VerInfo.txt of an earlier check must not pass for it.
+            File.Delete(Path.Combine(server, "AmUp"));
+            File.WriteAllLines("VerInfo.txt", new[] { "2.0.0.0", Sha1(release) });
             Click("btnCheckForUpdate_Click");
             Assert.Contains("اطلاعات دریافتی معتبر نیست", Log);
             Assert.False(CanDownload);
@@ -186,12 +194,20 @@ namespace updater.Tests
         }
 
         [Fact]
-        public void Download_HashMismatch_StartsNothing()
+        public void Download_HashMismatchOrFailure_StartsNothing()
         {
             Serve("2.0.0.0", "0000");
             Click("btnCheckForUpdate_Click");
             Download();
             Assert.Contains("فایل دانلود شده نامعتبر است", Log);
+            Assert.Equal(0, EndUpdates());
+
+            File.Delete(Path.Combine(server, "Release.exe"));
+            Click("btnCheckForUpdate_Click");
+            Download();
+            Assert.DoesNotContain("آپدیت دانلود شد", Log);
+            Assert.Contains("دانلود فایل با مشکل مواجه شد", Log);
+            Assert.True(CanDownload);
             Assert.Equal(0, EndUpdates());
         }
     }
