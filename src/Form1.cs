@@ -148,11 +148,11 @@ namespace updater
                 txtLog.Text += "نسخه نرم\u200Cافزار فعلی : " + strCurentVesion + "\r\n";
                 txtLog.Text += "نسخه نرم\u200Cافزار سرور : " + strUpdateVersion + "\r\n";
 
-                Version updateVer = new Version(strCurentVesion);
-                Version curVer = new Version(strUpdateVersion);
+                Version curVer = new Version(strCurentVesion);
+                Version updateVer = new Version(strUpdateVersion);
 
                 //check for current version
-                if (updateVer.CompareTo(curVer) < 0)
+                if (curVer.CompareTo(updateVer) < 0)
                 {
                     txtLog.AppendText("\r\nنسخه جدیدتری از نرم\u200Cافزار منتشر شده است.\r\n می\u200Cتوانید آنرا نصب نمایید ...\r\n");
                     btnGetUpdate.Enabled = true;
