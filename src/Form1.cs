@@ -49,7 +49,7 @@ namespace updater
             }
             txtLog.AppendText("\r\n\r\nآپدیت دانلود شد.\r\n در حال بررسی صحت فایل .... \r\nلطفاً تا اتمام عملیات منتظر بمانید.");
             
-            if( txtContent[1] == (Get_File_Hash("Amouzesh_Update.exe")))
+            if( txtContent[1] == Get_File_Hash("Amouzesh_Update.exe"))
             {
                 pbUpdate.Value = pbUpdate.Maximum;
                 txtLog.AppendText("\r\nصحت فایل تایید شد.\r\n انجام بروز رسانی ...");
@@ -142,7 +142,7 @@ namespace updater
                 txtContent = File.ReadAllLines("VerInfo.txt");
                 strUpdateVersion = txtContent[0];
 
-                strCurentVesion = FileVersionInfo.GetVersionInfo("Amouzesh.exe").FileVersion.ToString();
+                strCurentVesion = FileVersionInfo.GetVersionInfo("Amouzesh.exe").FileVersion;
 
 
                 txtLog.Text += "نسخه نرم\u200Cافزار فعلی : " + strCurentVesion + "\r\n";
@@ -161,7 +161,7 @@ namespace updater
                     {
                         
                         txtLog.AppendText("\r\nیک نسخه از فایل آپدیت روی سیستم شما موجود می باشد\r\nبررسی صحت فایل موجود ...");
-                        fileHash = (Get_File_Hash("Amouzesh_Update.exe"));
+                        fileHash = Get_File_Hash("Amouzesh_Update.exe");
                         if (txtContent[1] == fileHash)
                         {
                             txtLog.AppendText("\r\nفایل آپدیت دانلود شده معتبر است.\r\nلطفاً تا پایان بروزرسانی منتظر بمانید.");
